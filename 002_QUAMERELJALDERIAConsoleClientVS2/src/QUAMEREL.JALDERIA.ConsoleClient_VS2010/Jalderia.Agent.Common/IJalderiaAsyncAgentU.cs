@@ -1,0 +1,7 @@
+namespace Jalderia.Agent.Common
+{
+    public interface IJalderiaAgentSync
+    {
+        object SyncObject { get; }
+    }
+}

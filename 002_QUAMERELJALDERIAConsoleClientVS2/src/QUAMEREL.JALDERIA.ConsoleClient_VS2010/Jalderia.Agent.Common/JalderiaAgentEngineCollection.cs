@@ -1,0 +1,8 @@
+using System.Collections.Generic;
+
+namespace Jalderia.Agent.Common
+{
+    public class JalderiaAgentEngineCollection : Dictionary<JalderiaAgentEngineType, IJalderiaAgentEngine>
+    {
+    }
+}

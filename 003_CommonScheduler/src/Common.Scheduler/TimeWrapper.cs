@@ -1,0 +1,6 @@
+using Jalderia.Common.HelperClasses;
+
+namespace Jalderia.Common.Scheduler
+{
+    internal delegate void TimeChangedHandler();
+}

@@ -1,0 +1,363 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Threading;
+using System.Diagnostics;
+using System.Configuration;
+using System.Collections;
+using System.Collections.Specialized;
+using System.Collections.Generic;
+
+
+namespace Jalderia.Common
+{
+	public interface IJalderiaComponentControl
+    {
+        void Initialize(IDictionary<string, string> properties);
+        void OnStart();
+        void OnStop();
+    }
+
+    public abstract class JalderiaComponent : MarshalByRefObject, IJalderiaComponent, IJalderiaComponentControl, IDisposable
+    {
+		private class Log : IDisposable
+        {
+            private FileStream fs;
+            private UTF8Encoding encode;
+            private object locker;
+            public Log(string path)
+            {
+				this.locker = new object();
+				this.encode = new UTF8Encoding();
+                this.fs = File.Open(path, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
+            }
+            public void Dispose()
+            {
+                this.fs.Dispose();
+            }
+
+            public void Write(string msg)
+            {
+                byte[] ba = this.encode.GetBytes(msg);
+                this.fs.Write(ba, 0, ba.Length);
+				this.fs.Flush();
+            }
+
+            public void WriteLine(string msg)
+            {
+                lock (this.locker)
+                {
+                    this.Write(msg);
+                    this.fs.WriteByte((byte)0x0d);
+                    this.fs.WriteByte((byte)0x0a);
+                    this.fs.Flush();
+                }
+            }
+		}
+
+
+		private Log logFile;
+		private IJalderiaComponent eventLogger;
+		private IJalderiaComponent directory;
+        
+		private IJalderiaComponentManager componentManager;
+
+        #region Lifetime and dispose
+		public abstract JalderiaComponentFlag ComponentFlag
+        {
+            get;
+        }
+
+        private volatile bool disposed;
+        private volatile int disposeLockCount;
+        private object disposeLock = new object();
+
+        public JalderiaComponent(IJalderiaComponentManager componentManager)
+        {
+			this.componentManager = componentManager;
+        }
+        public override object InitializeLifetimeService()
+        {
+            return null;
+        }
+        #endregion
+
+        #region Logging, tracing
+        private Log LogFile
+        {
+            get
+            {
+                if (logFile == null)
+                {
+                    lock (this)
+                    {
+                        NameValueCollection ss = ConfigurationManager.AppSettings;
+                        if (ss != null && logFile == null)
+                        {
+                            for (int i = 0; i < ss.Count; i++)
+                            {
+                                string key = ss.GetKey(i);
+                                string value = null;
+
+                                if (key.EndsWith(".log"))
+                                {
+                                    key = key.Remove(key.Length - 4);
+
+                                    if ((JalderiaComponentFlag)Enum.Parse(typeof(JalderiaComponentFlag), key, true) == ComponentFlag)
+                                    {
+                                        value = ss[i];
+                                        value = value.Replace("*proc_id*", Process.GetCurrentProcess().Id.ToString());
+                                    }
+                                }
+                                if (value != null)
+                                {
+									try
+									{
+										logFile = new Log(value);
+										logFile.WriteLine(JalderiaInfrastructure.FormatMessage(JalderiaEventType.Info, "Component log started"));
+
+										// get module info
+										System.Reflection.Assembly asm = GetType().Assembly;
+										logFile.WriteLine(JalderiaInfrastructure.FormatMessage(JalderiaEventType.Info, "Component " + GetType().Name));
+										System.Reflection.Module[] mm = asm.GetModules();
+										foreach (System.Reflection.Module m in mm)
+										{
+											DateTime mt = File.GetLastWriteTime(m.FullyQualifiedName);
+											logFile.WriteLine(JalderiaInfrastructure.FormatMessage(JalderiaEventType.Info, m.FullyQualifiedName + ", " + mt));
+										}
+									}
+									catch (Exception)
+									{
+										logFile = null;
+							    	}
+									break;
+								}
+                            }
+                        }
+                    }
+                }
+                return logFile;
+            }
+        }
+		#endregion
+
+        #region Directory
+        public virtual IJalderiaDirectoryManager DirectoryManager
+        {
+            get
+            {
+                if (directory == null)
+                {
+                    directory = ComponentManager.GetComponent(JalderiaComponentFlag.Directory);
+                    if (directory == null)
+                    {
+                        throw new JalderiaException("cannot get directory component");
+                    }
+                }
+                return (IJalderiaDirectoryManager)directory;
+            }
+        }
+        #endregion
+
+        #region EventLogger
+        public virtual IJalderiaEventLogger EventLogger
+        {
+            get
+            {
+                if (eventLogger == null)
+                {
+                    eventLogger = ComponentManager.GetComponent(JalderiaComponentFlag.EventLogger);
+                    if (eventLogger == null)
+                    {
+                        throw new JalderiaException("cannot get event logger");
+                    }
+                }
+                return (IJalderiaEventLogger)eventLogger;
+            }
+        }
+        public virtual void LogEvent(string targetName, string policyName, JalderiaEventSeverity severity, JalderiaEventType type, object dataObject, string[] attachmentFiles, JalderiaEventId eventId, params object[] parameters)
+        {
+            Hashtable d = null;
+            if (dataObject != null)
+            {
+                d = new Hashtable();
+                d[dataObject.GetType().Name] = dataObject;
+            }
+            EventLogger.LogEvent(ComponentFlag, targetName, policyName, severity, type, d, attachmentFiles, eventId, parameters);
+        }
+        public virtual void LogEvent(Guid targetId, Guid policyId, JalderiaEventSeverity severity, JalderiaEventType type, object dataObject, string[] attachmentFiles, JalderiaEventId eventId, params object[] parameters)
+        {
+            Hashtable d = null;
+            if (dataObject != null)
+            {
+                d = new Hashtable();
+                d[dataObject.GetType().Name] = dataObject;
+            }
+            EventLogger.LogEvent(ComponentFlag, targetId, policyId, severity, type, d, attachmentFiles, eventId, parameters);
+        }
+        public virtual void LogEvent(string targetName, string policyName, JalderiaEventSeverity severity, JalderiaEventType type, object dataObject, JalderiaEventId eventId, params object[] parameters)
+        {
+            LogEvent(targetName, policyName, severity, type, dataObject, null, eventId, parameters);
+        }
+        public virtual void LogEvent(Guid targetId, Guid policyId, JalderiaEventSeverity severity, JalderiaEventType type, object dataObject, JalderiaEventId eventId, params object[] parameters)
+        {
+            LogEvent(targetId, policyId, severity, type, dataObject, null, eventId, parameters);
+        }
+        public virtual void LogException(string targetName, string policyName, JalderiaEventSeverity severity, JalderiaEventType type, Exception e, JalderiaEventId eventId, params object[] parameters)
+        {
+            LogEvent(targetName, policyName, severity, type, new JalderiaEventExceptionInfo(e), eventId, parameters);
+        }
+        public virtual void LogException(Guid targetId, Guid policyId, JalderiaEventSeverity severity, JalderiaEventType type, Exception e, JalderiaEventId eventId, params object[] parameters)
+        {
+            LogEvent(targetId, policyId, severity, type, new JalderiaEventExceptionInfo(e), eventId, parameters);
+        }
+
+        public virtual void TraceMessage(JalderiaEventType type, string message, params object[] parameters)
+        {
+            if (LogFile != null) 
+            {
+                LogFile.WriteLine(JalderiaInfrastructure.FormatMessage(type, message, parameters));
+            }
+        }
+
+		public virtual void TraceException(Exception e, string message, params object[] parameters)
+		{
+			if (LogFile != null)
+			{
+				LogFile.WriteLine(JalderiaInfrastructure.FormatException(e, message, parameters));
+			}
+		}
+        #endregion
+
+        #region Dispose lock
+        protected void EnterDisposeLock()
+        {
+            if (Disposed) 
+            {
+                throw new ObjectDisposedException(GetType().Name);
+            }
+            Monitor.Enter(disposeLock);
+            try 
+            { 
+				if (Disposed) 
+				{ 
+					throw new ObjectDisposedException(GetType().Name); 
+				}
+                disposeLockCount += 1;
+                Monitor.Pulse(disposeLock);
+            } 
+			finally 
+			{ 
+				Monitor.Exit(disposeLock); 
+			}
+        }
+
+        protected void ExitDisposeLock() 
+        {
+            Monitor.Enter(disposeLock);
+            try 
+            {
+                disposeLockCount -= 1;
+                Monitor.Pulse(disposeLock); // dispose waits for lock count==0
+            } 
+            finally 
+            { 
+				Monitor.Exit(disposeLock); 
+			}
+		}
+
+		public bool Disposed
+        {
+            get
+            {
+                return this.disposed;
+            }
+        }
+
+        protected virtual void Dispose()
+        {
+            if (logFile != null)
+            {
+                logFile.WriteLine(JalderiaInfrastructure.FormatMessage(JalderiaEventType.Info, "Component log stopped"));
+                logFile.Dispose();
+                logFile = null;
+            }
+        }
+
+        void IDisposable.Dispose()
+        {
+            if (Disposed) 
+            {
+                return;
+            }
+            Monitor.Enter(disposeLock);
+            try
+            {
+                if (Disposed) 
+                {
+                    return;
+                }
+                this.disposed = true;
+                try
+                {
+                    while (this.disposeLockCount != 0) // wait for all locks locked before dispose done
+                    {
+                        Monitor.Wait(disposeLock);
+                    }
+                    Dispose();
+                }
+                catch
+                {
+                    this.disposed = false;
+                    throw;
+                }
+            } 
+            finally 
+            { 
+                Monitor.Exit(disposeLock); 
+            }
+        }
+        #endregion
+
+        #region Init, Start, Stop
+
+        /// <summary>
+        /// Component manager. Cannot be null. It is assumed to be constant.
+        /// </summary>
+        public IJalderiaComponentManager ComponentManager
+        {
+            get
+            {
+                return componentManager;
+            }
+        }
+
+        protected virtual void Initialize(IDictionary<string, string> properties)
+        {
+        }
+
+        protected virtual void OnStart()
+        {
+            LogEvent(null, null, JalderiaEventSeverity.Info, JalderiaEventType.Info, null, JalderiaEventId.ComponentInitialization);
+        }
+
+        protected virtual void OnStop()
+        {
+            LogEvent(null, null, JalderiaEventSeverity.Info, JalderiaEventType.Info, null, JalderiaEventId.ComponentFinalization);
+        }
+
+        void IJalderiaComponentControl.Initialize(IDictionary<string, string> properties)
+        {
+            Initialize(properties);
+        }
+        void IJalderiaComponentControl.OnStart()
+        {
+            OnStart();
+        }
+        void IJalderiaComponentControl.OnStop()
+        {
+            OnStop();
+        }
+        #endregion
+    }
+}
