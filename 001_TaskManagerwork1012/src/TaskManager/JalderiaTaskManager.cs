@@ -657,8 +657,8 @@ namespace Jalderia.Common
                 if (taskQueue == null)
                 {
                     taskQueue = new JalderiaTaskQueue(
-                        queueSize: 100,
-                        maxConcurrentHeavyTasksCount: Environment.ProcessorCount * 16
+                        capacity: 100,
+                        slotNumber: Environment.ProcessorCount * 16
                         );
                 }
 
@@ -754,6 +754,7 @@ namespace Jalderia.Common
                 timeoutSpan = new TimeSpan(0, 0, 0, 0, timeout);
             }
 
+            ChangeState(task, JalderiaTaskCommand.Install);
             return TaskQueue.Enqueue(task, (int)timeoutSpan.TotalMilliseconds);
         }
 
@@ -997,6 +998,7 @@ namespace Jalderia.Common
                         TaskQueue.TaskReverter.Add(task);
                         break;
                     case JalderiaTaskCommand.Install: break;
+                    case JalderiaTaskCommand.Complete: TaskJournal.Remove(task.Id); break;
                     case JalderiaTaskCommand.Pause: break;
                     case JalderiaTaskCommand.Stop: break;
                     case JalderiaTaskCommand.RetryStart: break;

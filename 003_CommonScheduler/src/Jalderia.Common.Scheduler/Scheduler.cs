@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Diagnostics;
 using System.Windows.Forms;
+using Jalderia.Common.HelperClasses;
 
 namespace Jalderia.Common.Scheduler
 {

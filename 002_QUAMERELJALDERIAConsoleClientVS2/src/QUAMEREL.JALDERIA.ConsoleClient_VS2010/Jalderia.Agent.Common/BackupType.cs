@@ -1,6 +1,6 @@
 namespace Jalderia.Agent.Common
 {
-    public enum BackupType
+    public enum JalderiaBackupType
     {
         UNDEFINED = 0,
         FULL,

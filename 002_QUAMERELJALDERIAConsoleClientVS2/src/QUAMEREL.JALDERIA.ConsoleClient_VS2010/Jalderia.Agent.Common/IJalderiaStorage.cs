@@ -1,0 +1,6 @@
+namespace Jalderia.Agent.Common
+{
+    public interface IJalderiaStorage
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Jalderia.Agent.Common
+{
+    [Serializable]
+    public enum JalderiaAgentApplicationType
+    {
+    }
+}
