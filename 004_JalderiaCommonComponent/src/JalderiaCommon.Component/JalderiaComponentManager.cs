@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Jalderia.Common
+{
+    /// <summary>
+    /// Holds the components of this computer: creates them from their "Type, Assembly" names,
+    /// starts them in order and stops them in reverse.
+    /// </summary>
+    public class JalderiaComponentManager : MarshalByRefObject, IJalderiaComponentManager
+    {
+        private readonly List<JalderiaComponent> components = new List<JalderiaComponent>();
+
+        public IJalderiaComponent GetComponent(JalderiaComponentFlag componentFlag)
+        {
+            lock (components)
+            {
+                return components.FirstOrDefault(component => component.ComponentFlag == componentFlag);
+            }
+        }
+
+        public JalderiaComponentFlag ComponentMask
+        {
+            get
+            {
+                lock (components)
+                {
+                    return components.Aggregate(JalderiaComponentFlag.None, (mask, component) => mask | component.ComponentFlag);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Creates the components named by their types, separated by ';'.
+        /// </summary>
+        public void Load(string componentTypes)
+        {
+            foreach (var typeName in componentTypes.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var type = Type.GetType(typeName.Trim(), true);
+                var component = (JalderiaComponent)Activator.CreateInstance(type, (IJalderiaComponentManager)this);
+                lock (components)
+                {
+                    components.Add(component);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Initializes every component with the properties, then starts them in order.
+        /// </summary>
+        public void Start(IDictionary<string, string> properties)
+        {
+            foreach (IJalderiaComponentControl component in components)
+            {
+                component.Initialize(properties);
+            }
+
+            foreach (IJalderiaComponentControl component in components)
+            {
+                component.OnStart();
+            }
+        }
+
+        /// <summary>
+        /// Stops and disposes the components in reverse order.
+        /// </summary>
+        public void Stop()
+        {
+            for (int i = components.Count - 1; i >= 0; i--)
+            {
+                try
+                {
+                    ((IJalderiaComponentControl)components[i]).OnStop();
+                }
+                catch (Exception e)
+                {
+                    JalderiaInfrastructure.TraceException(e, "component {0} failed to stop", components[i].ComponentFlag);
+                }
+
+                ((IDisposable)components[i]).Dispose();
+            }
+
+            lock (components)
+            {
+                components.Clear();
+            }
+        }
+
+        public override object InitializeLifetimeService()
+        {
+            return null;
+        }
+    }
+}
