@@ -220,7 +220,7 @@ namespace Jalderia.Common
                 try
                 {
                     JalderiaTaskRetryInfo retryInfo;
-                    if (ReadTaskRetryInfoFromSetting(taskKeyName, out retryInfo))
+                    if (ReadTaskRetryInfoFromSetting(taskKeyName, out retryInfo) && ParseTaskKeyName(taskKeyName, out retryInfo.policyId, out retryInfo.componentFlag))
                     {
                         JalderiaTaskActivity task = CreateTaskToRetry(retryInfo);
                         if (task != null)
