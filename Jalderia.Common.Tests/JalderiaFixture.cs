@@ -40,6 +40,7 @@ namespace Jalderia.Common.Tests
             JalderiaInfrastructure.LocalComponentManager = Manager;
             Manager.Load(Properties["Components"]);
             Manager.Start(Properties);
+            Manager.Publish();
         }
 
         public JalderiaScheduler Scheduler

@@ -1,11 +1,6 @@
 using System;
-using System.Collections;
 using System.Configuration;
 using System.Linq;
-using System.Runtime.Remoting;
-using System.Runtime.Remoting.Channels;
-using System.Runtime.Remoting.Channels.Tcp;
-using System.Runtime.Serialization.Formatters;
 
 using Jalderia.Common;
 
@@ -35,7 +30,7 @@ namespace Jalderia.Start
             try
             {
                 manager.Start(properties);
-                Publish(manager);
+                manager.Publish();
                 Console.WriteLine("started; end standard input (Ctrl+D) to stop");
 
                 while (Console.In.ReadLine() != null)
@@ -45,26 +40,9 @@ namespace Jalderia.Start
             finally
             {
                 manager.Stop();
-                ChannelServices.RegisteredChannels.ToList().ForEach(ChannelServices.UnregisterChannel);
             }
 
             return 0;
-        }
-
-        private static void Publish(JalderiaComponentManager manager)
-        {
-            JalderiaComputerInfo localComputer;
-            var directory = (IJalderiaDirectoryManager)manager.GetComponent(JalderiaComponentFlag.Directory);
-            if (!directory.GetLocalComputer(out localComputer) || string.IsNullOrEmpty(localComputer.address))
-            {
-                return;
-            }
-
-            var address = new Uri(localComputer.address);
-            var channelProperties = new Hashtable { { "port", address.Port }, { "bindTo", address.Host }, { "name", "tcp" } };
-            var serverFormatter = new BinaryServerFormatterSinkProvider { TypeFilterLevel = TypeFilterLevel.Full };
-            ChannelServices.RegisterChannel(new TcpChannel(channelProperties, new BinaryClientFormatterSinkProvider(), serverFormatter), false);
-            RemotingServices.Marshal(manager, address.AbsolutePath.TrimStart('/'), typeof(IJalderiaComponentManager));
         }
 
         private static void Print(JalderiaEventInfo eventInfo)

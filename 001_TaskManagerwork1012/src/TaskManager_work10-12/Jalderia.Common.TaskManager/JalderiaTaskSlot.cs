@@ -69,7 +69,7 @@ namespace Jalderia.Common
             {
                 JalderiaTaskManager.TaskManager.TraceMessage(JalderiaEventType.Debug, "JalderiaTaskSlot.Run: aborted, slot id = {0}, restart the slot", this.Id);
 
-                if (taskQueue != null)  // this way, we don't restart interupted slot during deactivation
+                if (taskQueue != null && !Environment.HasShutdownStarted)  // this way, we don't restart interupted slot during deactivation
                 {
                     if (this.task != null)  //the task could already be dequeued by Dequeue method
                     {
