@@ -100,6 +100,7 @@ namespace Jalderia.Common.Tests
             Assert.False(taskManager.WaitForTaskState(Task(8), JalderiaTaskState.Completed, 200));
             Assert.Throws<ArgumentException>(() => taskManager.WaitForTaskState(Task(8), JalderiaTaskState.Created, 200));
             taskManager.CancelTask(Task(8));
+            Assert.True(taskManager.WaitForTaskState(Task(8), JalderiaTaskState.Cancelling | JalderiaTaskState.Error, (int)Patience.TotalMilliseconds));
 
             StartTask(8, 20);
             Assert.True(taskManager.WaitForTaskState(Task(8), JalderiaTaskState.Completed, (int)Patience.TotalMilliseconds));
