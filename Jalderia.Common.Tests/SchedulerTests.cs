@@ -85,7 +85,10 @@ namespace Jalderia.Common.Tests
 
             // Start takes the scheduler only once: forget the action that an earlier Reset left
             typeof(JalderiaScheduler).GetField("RunAction", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(scheduler, null);
-            scheduler.Start((TasksSection)config.GetSection("tasks"), (id, planned, parameters) => runs.Add(id == enabledId ? planned : DateTime.MinValue));
+            scheduler.Start((TasksSection)config.GetSection("tasks"), (id, planned, parameters) =>
+            {
+                if (id == enabledId || id == disabledId) runs.Add(id == enabledId ? planned : DateTime.MinValue);
+            });
 
             DateTime run;
             Assert.True(runs.TryTake(out run, Patience));

@@ -174,6 +174,7 @@ namespace Jalderia.Common.Tests
 
             var started = fixture.WaitForEvent(11, JalderiaEventId.JALDERIA_TASK_MANAGER_TASK_STARTED, runs + 1);
             Assert.True(started.timeStamp >= added.AddSeconds(1.9));
+            fixture.WaitForEvent(11, JalderiaEventId.JALDERIA_TASK_MANAGER_TASK_TERMINATED, runs + 1);
         }
 
         [Fact]
