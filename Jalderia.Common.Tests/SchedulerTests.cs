@@ -68,7 +68,7 @@ namespace Jalderia.Common.Tests
             var enabledId = Guid.NewGuid();
             var disabledId = Guid.NewGuid();
             var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
-            var runAt = DateTime.Now.AddSeconds(2).ToString("s");
+            var runAt = DateTime.Now.AddSeconds(5).ToString("s");
             File.WriteAllText(Path.Combine(folder, "schedule.xml"), string.Format(
                 "<Schedule><Entries>" +
                 "<Entry Id='{0}'><period>Single</period><startTime>{2}</startTime></Entry>" +

@@ -145,7 +145,12 @@ namespace Jalderia.Common.Scheduler
                 }
             }
 
-            expanded.Remove(period == JalderiaSchedulePeriod.None ? TimeSpan.Zero : TimeSpan.MinValue);
+            if (period == JalderiaSchedulePeriod.None)
+            {
+                // the start itself is the scheduler's undefined start, not one of the times
+                expanded.Remove(TimeSpan.Zero);
+            }
+
             times = expanded.ToArray();
         }
 
