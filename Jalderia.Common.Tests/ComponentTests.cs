@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
+using System.Runtime.Serialization;
 
 using Jalderia.Agent.Common;
 using Xunit;
@@ -39,6 +41,27 @@ namespace Jalderia.Common.Tests
             Assert.Contains("Info: traced 42", text);
             Assert.Contains("System.InvalidOperationException: broken", text);
             Assert.Contains("Component log stopped", text);
+        }
+
+        [Fact]
+        public void SettingsRefuseAValueTheirFileCannotKeep()
+        {
+            var properties = new Dictionary<string, string> { { "SettingsFile", "settings-*computer*.dat" }, { "LocalComputer", "refusing" } };
+            var path = new[] { "Components", "Tests" };
+            File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings-refusing.dat"));
+            var settings = new JalderiaSettingsComponent(null);
+            ((IJalderiaComponentControl)settings).Initialize(properties);
+            settings.SetKeyValue(path, "key", "kept", 1L);
+
+            Assert.Throws<SerializationException>(() => settings.SetKeyValue(path, "key", "refused", Process.GetCurrentProcess()));
+            settings.SetKeyValue(path, "key", "later", 2L);
+
+            var restarted = new JalderiaSettingsComponent(null);
+            ((IJalderiaComponentControl)restarted).Initialize(properties);
+            object value;
+            Assert.False(restarted.GetKeyValue(path, "key", "refused", out value));
+            Assert.True(restarted.GetKeyValue(path, "key", "later", out value));
+            Assert.Equal(2L, value);
         }
 
         public class AgentPlugIn

@@ -99,11 +99,12 @@ namespace Jalderia.Common
                                 string key = ss.GetKey(i);
                                 string value = null;
 
+                                JalderiaComponentFlag flag;
                                 if (key.EndsWith(".log"))
                                 {
                                     key = key.Remove(key.Length - 4);
 
-                                    if ((JalderiaComponentFlag)Enum.Parse(typeof(JalderiaComponentFlag), key, true) == ComponentFlag)
+                                    if (Enum.TryParse(key, true, out flag) && flag == ComponentFlag)
                                     {
                                         value = ss[i];
                                         value = value.Replace("*proc_id*", Process.GetCurrentProcess().Id.ToString());
@@ -128,6 +129,10 @@ namespace Jalderia.Common
 									}
 									catch (Exception)
 									{
+										if (logFile != null)
+										{
+											try { logFile.Dispose(); } catch (Exception) { }
+										}
 										logFile = null;
 							    	}
 									break;

@@ -83,7 +83,7 @@ namespace Jalderia.Common
 
             var address = new Uri(localComputer.address);
             var channelProperties = new Hashtable { { "port", address.Port }, { "bindTo", address.Host } };
-            var serverFormatter = new BinaryServerFormatterSinkProvider { TypeFilterLevel = TypeFilterLevel.Full };
+            var serverFormatter = new BinaryServerFormatterSinkProvider { TypeFilterLevel = TypeFilterLevel.Low };
             channel = new TcpChannel(channelProperties, new BinaryClientFormatterSinkProvider(), serverFormatter);
             ChannelServices.RegisterChannel(channel, false);
             RemotingServices.Marshal(this, address.AbsolutePath.TrimStart('/'), typeof(IJalderiaComponentManager));

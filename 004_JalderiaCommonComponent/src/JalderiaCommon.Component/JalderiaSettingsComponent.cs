@@ -35,7 +35,7 @@ namespace Jalderia.Common
             {
                 using (var stream = File.OpenRead(file))
                 {
-                    keys = (Dictionary<string, Dictionary<string, object>>)new BinaryFormatter().Deserialize(stream);
+                    keys = (Dictionary<string, Dictionary<string, object>>)new BinaryFormatter { Binder = new JalderiaSettingsBinder() }.Deserialize(stream);
                 }
             }
         }
@@ -71,6 +71,14 @@ namespace Jalderia.Common
 
         public void SetKeyValue(string[] path, string key, string valueName, object value)
         {
+            // a value that the file cannot keep and give back is refused before it is stored
+            using (var buffer = new MemoryStream())
+            {
+                new BinaryFormatter().Serialize(buffer, new[] { value });
+                buffer.Position = 0;
+                new BinaryFormatter { Binder = new JalderiaSettingsBinder() }.Deserialize(buffer);
+            }
+
             lock (keys)
             {
                 Dictionary<string, object> values;
