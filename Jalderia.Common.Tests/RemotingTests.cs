@@ -48,13 +48,13 @@ namespace Jalderia.Common.Tests
             return beta;
         }
 
-        private JalderiaTaskInfo[] WaitForTasks(Guid policy, JalderiaTaskState state)
+        private JalderiaTaskInfo[] WaitForTasks(Guid policy, JalderiaTaskState state, JalderiaTaskState betaState)
         {
             var deadline = DateTime.UtcNow + Patience;
             while (true)
             {
                 var tasks = taskManager.EnumTasks(new JalderiaTaskId(policy));
-                if (tasks.Length == 2 && tasks.All(x => x.state == state))
+                if (tasks.Length == 2 && tasks.All(x => x.state == (x.id.computerId == Beta ? betaState : state)))
                 {
                     return tasks;
                 }
@@ -72,14 +72,17 @@ namespace Jalderia.Common.Tests
             {
                 taskManager.SubmitTask(new JalderiaTaskId(Policy(13)), 1000, DateTime.Now);
 
-                var tasks = WaitForTasks(Policy(13), JalderiaTaskState.Executed);
+                var tasks = WaitForTasks(Policy(13), JalderiaTaskState.Executed, JalderiaTaskState.Executed);
                 Assert.Equal(new[] { Alpha, Beta }, tasks.Select(x => x.id.computerId).OrderBy(x => x));
                 var composite = new JalderiaTaskInfo { id = new JalderiaTaskId(Policy(13)) };
                 Assert.True(taskManager.GetTask(ref composite));
                 Assert.Equal(2, composite.childTasks.Length);
 
+                // beta's task, cancelled on alpha, then the group
+                taskManager.CancelTask(new JalderiaTaskId(Policy(13), Beta, JalderiaComponentFlag.Agent));
+                WaitForTasks(Policy(13), JalderiaTaskState.Executed, JalderiaTaskState.Cancelling | JalderiaTaskState.Error);
                 taskManager.CancelTask(new JalderiaTaskId(Policy(13)));
-                WaitForTasks(Policy(13), JalderiaTaskState.Cancelling | JalderiaTaskState.Error);
+                WaitForTasks(Policy(13), JalderiaTaskState.Cancelling | JalderiaTaskState.Error, JalderiaTaskState.Cancelling | JalderiaTaskState.Error);
             }
             finally
             {

@@ -37,6 +37,11 @@ namespace Jalderia.Common.Tests
             return ((JalderiaTaskInfo)terminated.data[typeof(JalderiaTaskInfo).Name]).state;
         }
 
+        private static long StepsOf(JalderiaEventInfo terminated)
+        {
+            return ((JalderiaTaskInfo)terminated.data[typeof(JalderiaTaskInfo).Name]).progressCounters.Single().value;
+        }
+
         [Fact]
         public void PolicyTaskRunsToCompletionLeavesTheJournalAndRunsAgain()
         {
@@ -44,7 +49,7 @@ namespace Jalderia.Common.Tests
             var terminated = fixture.WaitForEvent(5, JalderiaEventId.JALDERIA_TASK_MANAGER_TASK_TERMINATED);
 
             Assert.Equal(JalderiaTaskState.Completed, StateOf(terminated));
-            Assert.Equal(2, ((JalderiaTaskInfo)terminated.data[typeof(JalderiaTaskInfo).Name]).progressCounters.Single().value);
+            Assert.Equal(2, StepsOf(terminated));
             fixture.WaitForEvent(5, JalderiaEventId.TaskManager_TaskCreated);
             var task = new JalderiaTaskInfo { id = Task(5) };
             Assert.False(taskManager.GetTask(ref task));
@@ -94,8 +99,23 @@ namespace Jalderia.Common.Tests
         }
 
         [Fact]
+        public void CancelOfAFinishedTaskLeavesItsSlotAlone()
+        {
+            var task = ((IJalderiaTaskFactory)fixture.Manager.GetComponent(JalderiaComponentFlag.Agent)).CreateTask(Policy(7), 2, DateTime.Now);
+            int runs = CountEvents(7, JalderiaEventId.JALDERIA_TASK_MANAGER_TASK_TERMINATED);
+            JalderiaTaskManager.TaskManager.Submit(task);
+            fixture.WaitForEvent(7, JalderiaEventId.JALDERIA_TASK_MANAGER_TASK_TERMINATED, runs + 1);
+
+            // the slot that ran the task waits for the next one: the request neither waits for it nor interrupts it
+            Assert.True(System.Threading.Tasks.Task.Run(() => task.Cancel()).Wait(Patience));
+            StartTask(7, 3);
+            Assert.Equal(3, StepsOf(fixture.WaitForEvent(7, JalderiaEventId.JALDERIA_TASK_MANAGER_TASK_TERMINATED, runs + 2)));
+        }
+
+        [Fact]
         public void WaitForTaskStateWaitsForAStateThatComesInTime()
         {
+            int runs = CountEvents(8, JalderiaEventId.JALDERIA_TASK_MANAGER_TASK_TERMINATED);
             StartTask(8, LongTask);
             Assert.False(taskManager.WaitForTaskState(Task(8), JalderiaTaskState.Completed, 200));
             Assert.Throws<ArgumentException>(() => taskManager.WaitForTaskState(Task(8), JalderiaTaskState.Created, 200));
@@ -104,6 +124,8 @@ namespace Jalderia.Common.Tests
 
             StartTask(8, 20);
             Assert.True(taskManager.WaitForTaskState(Task(8), JalderiaTaskState.Completed, (int)Patience.TotalMilliseconds));
+            // the cancelled task ended once
+            Assert.Equal(JalderiaTaskState.Completed, StateOf(fixture.WaitForEvent(8, JalderiaEventId.JALDERIA_TASK_MANAGER_TASK_TERMINATED, runs + 2)));
         }
 
         [Fact]
@@ -190,6 +212,40 @@ namespace Jalderia.Common.Tests
             using (new JalderiaTaskRetryMonitor())
             {
                 fixture.WaitForEvent(11, JalderiaEventId.JALDERIA_TASK_MANAGER_TASK_STARTED, runs + 1);
+            }
+        }
+
+        [Fact]
+        public void TaskJournalIsListedWhileTasksComeAndGo()
+        {
+            var factory = (IJalderiaTaskFactory)fixture.Manager.GetComponent(JalderiaComponentFlag.Agent);
+            var journal = new JalderiaTaskJournal();
+            for (int i = 0; i < 10000; i++)
+            {
+                journal.Register(factory.CreateTask(Guid.NewGuid(), null, DateTime.Now));
+            }
+
+            var stop = new System.Threading.ManualResetEventSlim();
+            var comings = System.Threading.Tasks.Task.Run(() =>
+            {
+                while (!stop.IsSet)
+                {
+                    var task = factory.CreateTask(Guid.NewGuid(), null, DateTime.Now);
+                    journal.Register(task);
+                    journal.Remove(task.Id);
+                }
+            });
+            try
+            {
+                for (var end = DateTime.UtcNow.AddSeconds(2); DateTime.UtcNow < end;)
+                {
+                    Assert.True(journal.Enum().Length >= 10000);
+                }
+            }
+            finally
+            {
+                stop.Set();
+                comings.Wait();
             }
         }
 

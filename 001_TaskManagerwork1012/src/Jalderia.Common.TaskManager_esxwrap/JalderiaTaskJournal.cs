@@ -41,14 +41,14 @@ namespace Jalderia.Common
         /// <param name="task"></param>
         internal void Register(JalderiaTaskActivity task)
         {
-            if (tasks.ContainsKey(task.Id) && (tasks[task.Id].State & JalderiaTaskState.Error) != JalderiaTaskState.Error)
-            {
-                string message = string.Format("Task policy id = {0}, component id = {1} is already registered.", task.Id.policyId, task.Id.componentFlag);
-                throw new ArgumentException(message);
-            }
-
             lock(tasks)
             {
+                if (tasks.ContainsKey(task.Id) && (tasks[task.Id].State & JalderiaTaskState.Error) != JalderiaTaskState.Error)
+                {
+                    string message = string.Format("Task policy id = {0}, component id = {1} is already registered.", task.Id.policyId, task.Id.componentFlag);
+                    throw new ArgumentException(message);
+                }
+
                 if (tasks.ContainsKey(task.Id) && (tasks[task.Id].State & JalderiaTaskState.Error) == JalderiaTaskState.Error)
                 {
                     tasks.Remove(task.Id);
@@ -94,7 +94,7 @@ namespace Jalderia.Common
         public JalderiaTaskActivity[] Enum()
         {
             List<JalderiaTaskActivity> journal = new List<JalderiaTaskActivity>(tasks.Values.Count);
-            lock (this)
+            lock (tasks)
             {
                 foreach (JalderiaTaskActivity a in tasks.Values)
                 {

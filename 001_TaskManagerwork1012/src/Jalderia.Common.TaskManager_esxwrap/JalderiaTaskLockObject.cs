@@ -19,14 +19,12 @@ namespace Jalderia.Common
 
         internal int AddRef()
         {
-            Interlocked.Increment(ref refCounter);
-            return refCounter;
+            return Interlocked.Increment(ref refCounter);
         }
 
         internal int Release()
         {
-            Interlocked.Decrement(ref refCounter);
-            return refCounter;
+            return Interlocked.Decrement(ref refCounter);
         }
 
         public object Key

@@ -174,7 +174,11 @@ namespace Jalderia.Common
             {
                 return;
             }
-            catch { }
+            catch (Exception e)
+            {
+                JalderiaTaskManager.TaskManager.LogException(null, null, JalderiaEventSeverity.Error, JalderiaEventType.MaintenanceEvent, e,
+                    JalderiaInfrastructureEventId.TaskManagerTaskFailed, e.Message);
+            }
 
             while (true)
             {
@@ -186,7 +190,11 @@ namespace Jalderia.Common
                 {
                     break;
                 }
-                catch { }
+                catch (Exception e)
+                {
+                    JalderiaTaskManager.TaskManager.LogException(null, null, JalderiaEventSeverity.Error, JalderiaEventType.MaintenanceEvent, e,
+                        JalderiaInfrastructureEventId.TaskManagerTaskFailed, e.Message);
+                }
             }
         }
 
@@ -301,6 +309,11 @@ namespace Jalderia.Common
         {
             lock(retryTimes)
             {
+                if (schedulerEvent.SafeWaitHandle.IsClosed)
+                {
+                    return;
+                }
+
                 DateTime nextTimerTiming = DateTime.MaxValue;
                 foreach(JalderiaTaskId tid in retryTimes.Keys)
                 {
@@ -317,7 +330,7 @@ namespace Jalderia.Common
                 else
                 {
                     TimeSpan timeToWait = nextTimerTiming - DateTime.UtcNow;
-                    ((Timer)timer).Change(timeToWait.Milliseconds, 0);
+                    ((Timer)timer).Change(nextTimerTiming == DateTime.MaxValue ? Timeout.Infinite : (long)timeToWait.TotalMilliseconds, 0);
                 }
             }
         }
@@ -406,6 +419,7 @@ namespace Jalderia.Common
             {
                 System.IO.MemoryStream str = new System.IO.MemoryStream((Byte[])value);
                 System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                formatter.Binder = new JalderiaSettingsBinder();
                 retryInfo.parameter = formatter.Deserialize(str);
             }
 
@@ -478,6 +492,12 @@ namespace Jalderia.Common
         public void Dispose()
         {
             thread.Interrupt();
+            thread.Join();
+            lock (retryTimes)
+            {
+                retryTimer.Dispose();
+                schedulerEvent.Close();
+            }
         }
     }
 }

@@ -474,8 +474,8 @@ namespace Jalderia.Common
             var directoryManager = (IJalderiaDirectoryManager)ComponentManager.GetComponent(JalderiaComponentFlag.Directory);
             var localComp = GetLocalComputerInfo(ref directoryManager);
 
-            //Cancel group task
-            if (id.computerId == Guid.Empty || id.policyId == Guid.Empty)
+            //Cancel group task, or a task of another computer
+            if (id.computerId == Guid.Empty || id.policyId == Guid.Empty || id.computerId != localComp.id)
             {
                 CheckGroupTaskRights();
 
@@ -498,7 +498,11 @@ namespace Jalderia.Common
                         }
 
                     }
-                    catch { }
+                    catch (Exception e)
+                    {
+                        LogException(compInfo.machineName, (string)null, JalderiaEventSeverity.Error, JalderiaEventType.SoftwareManagement, e,
+                            JalderiaEventId.TaskManager_TaskCancel, id.policyId, id.componentFlag);
+                    }
                 });
 
                 return;
@@ -545,7 +549,11 @@ namespace Jalderia.Common
                         }
 
                     }
-                    catch { }
+                    catch (Exception e)
+                    {
+                        LogException(compInfo.machineName, (string)null, JalderiaEventSeverity.Error, JalderiaEventType.SoftwareManagement, e,
+                            JalderiaEventId.TaskManager_TaskPause, id.policyId, id.componentFlag);
+                    }
                 });
 
                 return;
@@ -591,7 +599,11 @@ namespace Jalderia.Common
                         }
 
                     }
-                    catch { }
+                    catch (Exception e)
+                    {
+                        LogException(compInfo.machineName, (string)null, JalderiaEventSeverity.Error, JalderiaEventType.SoftwareManagement, e,
+                            JalderiaEventId.TaskManager_TaskContinue, id.policyId, id.componentFlag);
+                    }
                 });
 
                 return;
@@ -641,6 +653,7 @@ namespace Jalderia.Common
         private JalderiaTaskRetryMonitor retryMonitor;
 
         Dictionary<JalderiaPolicyRuleInfo, List<Guid>> activationRuleList = new Dictionary<JalderiaPolicyRuleInfo, List<Guid>>();
+        private readonly object activationRuleLock = new object();
 
         private JalderiaTaskJournal taskJournal;
         private JalderiaTaskTimeoutMonitor timeoutMonitor;
@@ -1126,7 +1139,7 @@ namespace Jalderia.Common
 
             IJalderiaEventManager eventManager = (IJalderiaEventManager)base.ComponentManager.GetComponent(JalderiaComponentFlag.EventJournal);
             bool lockTaken = false;
-            var lockObject = activationRuleList;
+            var lockObject = activationRuleLock;
             try {
                 Monitor.Enter(lockObject, ref lockTaken);
 
@@ -1138,7 +1151,7 @@ namespace Jalderia.Common
                 }
                 else
                 {
-                    activationRuleList.Clear();
+                    activationRuleList = dictionaryActivationRule;  // empty; the event handler may still enumerate the former list
                     eventManager.Logged -= new JalderiaEventHandler(eventManager_Logged);
                 }
             }

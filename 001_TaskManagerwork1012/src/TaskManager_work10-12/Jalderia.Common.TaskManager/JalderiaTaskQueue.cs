@@ -97,26 +97,28 @@ namespace Jalderia.Common
                     if (slotCoordinator.ShallDeactivate())
                         return null;
                 } 
-                else break;
+                else lock (this)
+                {
+                    // another slot woken by the same event may have taken the task: wait again
+                    if (this.tasks.Count == 0)
+                        continue;
 
-            }
-
-            lock (this)
-            {
-                JalderiaTaskActivity task = this.tasks.Dequeue();
+                    JalderiaTaskActivity task = this.tasks.Dequeue();
                 
-                this.lengthSemaphore.Release();
+                    this.lengthSemaphore.Release();
 
-                if (this.tasks.Count == 0)
-                {
-                    this.queueNotEmptyEvent.Reset();
-                }
-                else
-                {
-                    this.queueNotEmptyEvent.Set();
+                    if (this.tasks.Count == 0)
+                    {
+                        this.queueNotEmptyEvent.Reset();
+                    }
+                    else
+                    {
+                        this.queueNotEmptyEvent.Set();
+                    }
+
+                    return task;
                 }
 
-                return task;
             }
 
         }

@@ -62,8 +62,9 @@ namespace Jalderia.Common
                 {
                     return;
                 }
-                catch(Exception)
+                catch(Exception e)
                 {
+                    JalderiaTaskManager.TaskManager.LogException(null, null, JalderiaEventSeverity.Error, JalderiaEventType.Error, e, JalderiaEventId.JALDERIA_TASK_MANAGER_TASK_EXCEPTION, e.Message);
                 }
 
                 // If the queue is empty, wait for a new instance

@@ -32,7 +32,7 @@ namespace Jalderia.Common
         {
             lock (this)
             {
-                if (taskId == this.task.Id)
+                if (this.task != null && taskId == this.task.Id)
                     this.thread.Interrupt();
             }
         }
@@ -79,10 +79,15 @@ namespace Jalderia.Common
                     new JalderiaTaskSlot(this.taskQueue);
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                JalderiaTaskManager.TaskManager.TraceException(e, "JalderiaTaskSlot.Run: failed, slot id = {0}, restart the slot", this.Id);
+
                 if (taskQueue != null && this.task != null)
                     FinishCurrentTask(true);
+
+                if (taskQueue != null && !(e is ObjectDisposedException))  // a disposed queue has no work for a new slot
+                    new JalderiaTaskSlot(this.taskQueue);
             }
         }
 
@@ -92,12 +97,15 @@ namespace Jalderia.Common
 
             while (true)
             {
+                JalderiaTaskActivity dequeuedTask = null;
+                JalderiaTaskManager.TaskManager.TraceMessage(JalderiaEventType.Debug, "JalderiaTaskSlot.ProcessTasks: try to get task, slot id = {0}", this.Id);
+                if (taskQueue != null)
+                    dequeuedTask = taskQueue.Dequeue();  // waits outside the slot lock, so that an interrupt request does not wait for a task
+                else JalderiaTaskManager.TaskManager.TraceMessage(JalderiaEventType.Error, "JalderiaTaskSlot.ProcessTasks: queue is null, slot id = {0}", this.Id);
+
                 lock (this)
                 {
-                    JalderiaTaskManager.TaskManager.TraceMessage(JalderiaEventType.Debug, "JalderiaTaskSlot.ProcessTasks: try to get task, slot id = {0}", this.Id);
-                    if (taskQueue != null)
-                        this.task = taskQueue.Dequeue();
-                    else JalderiaTaskManager.TaskManager.TraceMessage(JalderiaEventType.Error, "JalderiaTaskSlot.ProcessTasks: queue is null, slot id = {0}", this.Id);
+                    this.task = dequeuedTask;
                 }
 
                 
@@ -154,6 +162,11 @@ namespace Jalderia.Common
                             FinishCurrentTask(true);
                         else
                             FinishCurrentTask(this.task.error != null);
+
+                        lock (this)
+                        {
+                            this.task = null;  // finished: Run does not finish it again, and interrupt requests for it do not reach the slot
+                        }
                     }
                 }
             }

@@ -37,6 +37,12 @@ namespace Jalderia.Common
                 {
                     this.workingSlotNumber--;
                     UpdateEvents();
+                    if (this.disposed && this.workingSlotNumber + this.reactivatingSlotNumber == 0)
+                    {
+                        // the last slot is deactivated: nobody waits on the events any more
+                        this.deactivateEvent.Close();
+                        this.reactivateEvent.Close();
+                    }
                     return true;
                 }
                 return false;
@@ -123,6 +129,7 @@ namespace Jalderia.Common
 
         private int workingSlotNumber;
         private int reactivatingSlotNumber;
+        private bool disposed;
         private JalderiaTaskSlotCreator taskSlotCreator;
         #endregion
 
@@ -130,11 +137,8 @@ namespace Jalderia.Common
 
         public void Dispose()
         {
-            this.SlotNumber = 0; //to deactivate all
-            if (this.deactivateEvent != null)
-                this.deactivateEvent.Close();
-            if (this.reactivateEvent != null)
-                this.reactivateEvent.Close();
+            this.disposed = true;
+            this.SlotNumber = 0; //to deactivate all: the last slot that deactivates closes the events
         }
 
         #endregion

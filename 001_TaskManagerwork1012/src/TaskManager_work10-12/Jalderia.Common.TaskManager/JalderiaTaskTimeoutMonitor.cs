@@ -56,6 +56,7 @@ namespace Jalderia.Common
                 timeoutInfo.slot = currentSlot;
 
                 this.timeoutInfos.Add(timeoutInfo);
+                this.CheckTimeouts(this.timeoutTimer);
             }
         }
         public void EndTimedOperation() 
@@ -178,6 +179,11 @@ namespace Jalderia.Common
         {
             lock( this.timeoutInfos.SyncRoot )
             {   
+                if (this.timeoutEvent.SafeWaitHandle.IsClosed)
+                {
+                    return;
+                }
+
                 // 1. min(E) (E .. expiration time)
                 DateTime minExpirationTime = DateTime.MaxValue;
                 foreach(JalderiaTaskTimeoutInfo item in this.timeoutInfos)
@@ -196,13 +202,19 @@ namespace Jalderia.Common
                 else
                 {
                    TimeSpan timeLeft = minExpirationTime - DateTime.UtcNow;
-                   ((Timer)timer).Change( timeLeft.Milliseconds, 0 );
+                   ((Timer)timer).Change( minExpirationTime == DateTime.MaxValue ? Timeout.Infinite : (long)timeLeft.TotalMilliseconds, 0 );
                 }
             }
         }
         public void Dispose()
         {
             this.thread.Interrupt();
+            this.thread.Join();
+            lock (this.timeoutInfos.SyncRoot)
+            {
+                this.timeoutTimer.Dispose();
+                this.timeoutEvent.Close();
+            }
         }
     }
 }

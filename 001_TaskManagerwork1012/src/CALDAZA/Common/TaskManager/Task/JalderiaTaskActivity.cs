@@ -132,7 +132,7 @@ namespace Jalderia.Common
         public virtual void LogEvent(string targetName, JalderiaEventSeverity severity,
             JalderiaEventType type, object dataObject, JalderiaEventId eventId, params object[] parameters)
         {                
-            Component.LogEvent(targetName, policyInfo.name, severity, type, dataObject, eventId, parameters
+            Component.LogEvent(targetName, Policy.name, severity, type, dataObject, eventId, parameters
                 );
         }
 
@@ -146,7 +146,7 @@ namespace Jalderia.Common
         public virtual void LogException(string targetName, JalderiaEventSeverity severity,
             JalderiaEventType type,  System.Exception e, JalderiaEventId eventId, params object[] parameters)
         {
-            Component.LogException(targetName, policyInfo.name, severity, type, e, eventId, parameters
+            Component.LogException(targetName, Policy.name, severity, type, e, eventId, parameters
                 );
         }
 
