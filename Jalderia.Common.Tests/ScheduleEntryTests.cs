@@ -98,6 +98,15 @@ namespace Jalderia.Common.Tests
         }
 
         [Fact]
+        public void MonthlyRunSkipsAMonthWithoutItsDay()
+        {
+            // the 31st: November has none
+            var entry = Entry(JalderiaSchedulePeriod.Monthly, "30.00:00");
+            entry.startTime = new DateTime(2029, 11, 1);
+            Assert.Equal(new DateTime(2029, 12, 31), Runs(entry, 1).Single());
+        }
+
+        [Fact]
         public void UndefinedPeriodRunsAtStartThenAfterEachOffsetAndAgain()
         {
             var entry = Entry(JalderiaSchedulePeriod.None, "01:00", "03:00");

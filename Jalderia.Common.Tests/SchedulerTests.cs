@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 
 using Jalderia.Common.HelperClasses;
@@ -47,6 +48,30 @@ namespace Jalderia.Common.Tests
             Assert.True(runs.TryTake(out planned, Patience));
             Assert.Equal(entry.startTime.AddTicks(-(entry.startTime.Ticks % TimeSpan.TicksPerSecond)), planned);
             Assert.True(DateTime.Now >= planned);
+        }
+
+        [Fact]
+        public void EntryThatFallsDueWhileAnActionRunsRunsWhenItEnds()
+        {
+            var ended = new BlockingCollection<DateTime>();
+            var runs = new BlockingCollection<DateTime>();
+            var first = SingleRunIn(2);
+            var second = first;
+            second.startTime = first.startTime.AddSeconds(3);
+
+            scheduler.Add(Guid.NewGuid(), first, (id, planned, parameters) =>
+            {
+                // an entry that comes while the action runs, and an action that takes longer than the wait for the second
+                scheduler.Add(Guid.NewGuid(), SingleRunIn(60), (otherId, otherPlanned, otherParameters) => { });
+                Thread.Sleep(TimeSpan.FromSeconds(4));
+                ended.Add(DateTime.Now);
+            });
+            scheduler.Add(Guid.NewGuid(), second, (id, planned, parameters) => runs.Add(DateTime.Now));
+
+            DateTime end, run;
+            Assert.True(ended.TryTake(out end, Patience));
+            Assert.True(runs.TryTake(out run, Patience));
+            Assert.True(run - end < TimeSpan.FromSeconds(2), string.Format("ran {0} after the first action", run - end));
         }
 
         [Fact]

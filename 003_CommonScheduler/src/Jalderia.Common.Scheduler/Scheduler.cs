@@ -87,7 +87,7 @@ namespace Jalderia.Common.Scheduler
                         TimeSpan maxWaitTime = TimeSpan.FromMilliseconds(int.MaxValue);
                         if (minWaitTime > maxWaitTime && minWaitTime < TimeSpan.MaxValue)
                         {
-                            double dWaitCount = minWaitTime.TotalMilliseconds / int.MaxValue;
+                            double dWaitCount = Math.Floor(minWaitTime.TotalMilliseconds / int.MaxValue);
                             double dWaitRest = minWaitTime.TotalMilliseconds % int.MaxValue;
 
                             index = WaitHandle.WaitTimeout;
@@ -107,7 +107,8 @@ namespace Jalderia.Common.Scheduler
                         }
                         else
                         {
-                            index = WaitHandle.WaitAny(waitHandles, minWaitTime);
+                            // a task that is due already (its time to wait dropped below zero) runs at once
+                            index = WaitHandle.WaitAny(waitHandles, minWaitTime < TimeSpan.Zero ? TimeSpan.Zero : minWaitTime);
                         }
                     }
 
@@ -284,6 +285,9 @@ namespace Jalderia.Common.Scheduler
 
                             sw.Reset();
 
+                            // the other tasks waited while the action ran, too
+                            DateTime ran = DateTime.Now;
+                            now = new DateTime(ran.Year, ran.Month, ran.Day, ran.Hour, ran.Minute, ran.Second);
                             foreach (JalderiaTaskScheduleParam scheduledTask in activeTasks)
                             {
                                 if (scheduledTask.tillStart != TimeSpan.MaxValue)

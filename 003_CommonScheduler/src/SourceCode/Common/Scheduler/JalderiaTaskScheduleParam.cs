@@ -204,7 +204,7 @@ namespace Jalderia.Common.Scheduler
 
             if (this.scheduleEntry.period == JalderiaSchedulePeriod.Monthly)
             {
-                if (setTillStart && TimeSpan.FromDays(DateTime.DaysInMonth(now.Year, now.Month)) < this.scheduleEntry.times[this.activeSpanIndex])
+                if (setTillStart && TimeSpan.FromDays(DateTime.DaysInMonth(now.Year, now.Month)) <= this.scheduleEntry.times[this.activeSpanIndex])
                 {
                     setTillStart = false;
                     recurringEnd = true;
