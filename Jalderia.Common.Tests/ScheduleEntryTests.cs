@@ -100,8 +100,9 @@ namespace Jalderia.Common.Tests
         [Fact]
         public void MonthlyRunSkipsAMonthWithoutItsDay()
         {
-            // the 31st: November has none
+            // the 31st: November has none, whether the schedule starts in November or runs on October 31
             var entry = Entry(JalderiaSchedulePeriod.Monthly, "30.00:00");
+            Assert.Equal(new[] { new DateTime(2029, 10, 31), new DateTime(2029, 12, 31) }, Runs(entry, 2));
             entry.startTime = new DateTime(2029, 11, 1);
             Assert.Equal(new DateTime(2029, 12, 31), Runs(entry, 1).Single());
         }
@@ -177,6 +178,9 @@ namespace Jalderia.Common.Tests
             var entry = Entry(JalderiaSchedulePeriod.Monthly);
             entry.calculatedDates = new[] { new JalderiaFloatingDate(JalderiaWeekOfMonth.Last, DayOfWeek.Friday, TimeSpan.FromHours(22)) };
             Assert.Equal(new[] { new DateTime(2029, 10, 26, 22, 0, 0), new DateTime(2029, 11, 30, 22, 0, 0) }, Runs(entry, 2));
+            // on the 31st, before a month of 30 days
+            entry.startTime = new DateTime(2029, 8, 1);
+            Assert.Equal(new[] { new DateTime(2029, 8, 31, 22, 0, 0), new DateTime(2029, 9, 28, 22, 0, 0) }, Runs(entry, 2));
         }
 
         [Fact]
