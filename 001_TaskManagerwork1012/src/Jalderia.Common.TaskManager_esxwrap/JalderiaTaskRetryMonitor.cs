@@ -330,7 +330,7 @@ namespace Jalderia.Common
                 else
                 {
                     TimeSpan timeToWait = nextTimerTiming - DateTime.UtcNow;
-                    ((Timer)timer).Change(nextTimerTiming == DateTime.MaxValue ? Timeout.Infinite : (long)timeToWait.TotalMilliseconds, 0);
+                    ((Timer)timer).Change(Math.Min((long)timeToWait.TotalMilliseconds, int.MaxValue), 0);  // a longer wait is armed again when the timer fires
                 }
             }
         }

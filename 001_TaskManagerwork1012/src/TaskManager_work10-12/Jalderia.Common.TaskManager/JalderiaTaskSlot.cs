@@ -81,7 +81,7 @@ namespace Jalderia.Common
             }
             catch (Exception e)
             {
-                JalderiaTaskManager.TaskManager.TraceException(e, "JalderiaTaskSlot.Run: failed, slot id = {0}, restart the slot", this.Id);
+                JalderiaTaskManager.TaskManager.TraceException(e, "JalderiaTaskSlot.Run: failed, slot id = {0}", this.Id);
 
                 if (taskQueue != null && this.task != null)
                     FinishCurrentTask(true);

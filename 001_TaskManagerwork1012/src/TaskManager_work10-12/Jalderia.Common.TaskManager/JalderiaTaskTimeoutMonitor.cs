@@ -202,7 +202,7 @@ namespace Jalderia.Common
                 else
                 {
                    TimeSpan timeLeft = minExpirationTime - DateTime.UtcNow;
-                   ((Timer)timer).Change( minExpirationTime == DateTime.MaxValue ? Timeout.Infinite : (long)timeLeft.TotalMilliseconds, 0 );
+                   ((Timer)timer).Change( Math.Min((long)timeLeft.TotalMilliseconds, int.MaxValue), 0 );  // a longer wait is armed again when the timer fires
                 }
             }
         }
