@@ -229,11 +229,16 @@ namespace Jalderia.Common.Scheduler
                         this.tillStart = TimeSpan.FromDays(7) - currentSpanTimelineInSeconds + this.scheduleEntry.times[0];
                         break;
                     case JalderiaSchedulePeriod.Monthly:
-                        // floating dates: to the next month, whose dates are calculated below; a time span skips the months too short for it
-                        this.tillStart = TimeSpan.FromDays(DateTime.DaysInMonth(now.Year, now.Month)) - currentSpanTimelineInSeconds + (this.scheduleEntry.calculatedDates == null ? this.scheduleEntry.times[0] : TimeSpan.Zero);
-                        for (DateTime month = new DateTime(now.Year, now.Month, 1).AddMonths(1); this.scheduleEntry.calculatedDates == null && TimeSpan.FromDays(DateTime.DaysInMonth(month.Year, month.Month)) <= this.scheduleEntry.times[0]; month = month.AddMonths(1))
+                        // floating dates: to the next month, whose dates are calculated below
+                        this.tillStart = TimeSpan.FromDays(DateTime.DaysInMonth(now.Year, now.Month)) - currentSpanTimelineInSeconds;
+                        if (this.scheduleEntry.calculatedDates == null)
                         {
-                            this.tillStart += TimeSpan.FromDays(DateTime.DaysInMonth(month.Year, month.Month));
+                            this.tillStart += this.scheduleEntry.times[0];
+                            // skip the months too short for the first time span
+                            for (DateTime month = new DateTime(now.Year, now.Month, 1).AddMonths(1); TimeSpan.FromDays(DateTime.DaysInMonth(month.Year, month.Month)) <= this.scheduleEntry.times[0]; month = month.AddMonths(1))
+                            {
+                                this.tillStart += TimeSpan.FromDays(DateTime.DaysInMonth(month.Year, month.Month));
+                            }
                         }
                         break;
                     case JalderiaSchedulePeriod.None:
