@@ -47,9 +47,14 @@ namespace Jalderia.Common
         private static bool IsComponentType(Type type)
         {
             IJalderiaComponentManager manager = JalderiaInfrastructure.LocalComponentManager;
+            if (manager == null)
+            {
+                return false;
+            }
+
             foreach (JalderiaComponentFlag flag in Enum.GetValues(typeof(JalderiaComponentFlag)))
             {
-                IJalderiaComponent component = manager == null ? null : manager.GetComponent(flag);
+                IJalderiaComponent component = manager.GetComponent(flag);
                 if (component != null && component.GetType().Assembly == type.Assembly)
                 {
                     return true;
