@@ -15,7 +15,7 @@ namespace Jalderia.Agent.Common
         JalderiaAgentEngineType  Type { get; }
 
         void                Initialize();
-        void                Initialize(Jalderia.Common.JalderiaPolicyInfo polifcyInfo);
+        void                Initialize(Jalderia.Common.JalderiaPolicyInfo policyInfo);
 
         void                DoSnapshot();
 

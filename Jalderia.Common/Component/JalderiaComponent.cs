@@ -91,12 +91,12 @@ namespace Jalderia.Common
                 {
                     lock (this)
                     {
-                        NameValueCollection ss = ConfigurationManager.AppSettings;
-                        if (ss != null && logFile == null)
+                        NameValueCollection appSettings = ConfigurationManager.AppSettings;
+                        if (appSettings != null && logFile == null)
                         {
-                            for (int i = 0; i < ss.Count; i++)
+                            for (int i = 0; i < appSettings.Count; i++)
                             {
-                                string key = ss.GetKey(i);
+                                string key = appSettings.GetKey(i);
                                 string value = null;
 
                                 JalderiaComponentFlag flag;
@@ -106,7 +106,7 @@ namespace Jalderia.Common
 
                                     if (Enum.TryParse(key, true, out flag) && flag == ComponentFlag)
                                     {
-                                        value = ss[i];
+                                        value = appSettings[i];
                                         value = value.Replace("*proc_id*", Process.GetCurrentProcess().Id.ToString());
                                     }
                                 }
@@ -120,11 +120,11 @@ namespace Jalderia.Common
 										// get module info
 										System.Reflection.Assembly asm = GetType().Assembly;
 										logFile.WriteLine(JalderiaInfrastructure.FormatMessage(JalderiaEventType.Info, "Component " + GetType().Name));
-										System.Reflection.Module[] mm = asm.GetModules();
-										foreach (System.Reflection.Module m in mm)
+										System.Reflection.Module[] modules = asm.GetModules();
+										foreach (System.Reflection.Module m in modules)
 										{
-											DateTime mt = File.GetLastWriteTime(m.FullyQualifiedName);
-											logFile.WriteLine(JalderiaInfrastructure.FormatMessage(JalderiaEventType.Info, m.FullyQualifiedName + ", " + mt));
+											DateTime lastWriteTime = File.GetLastWriteTime(m.FullyQualifiedName);
+											logFile.WriteLine(JalderiaInfrastructure.FormatMessage(JalderiaEventType.Info, m.FullyQualifiedName + ", " + lastWriteTime));
 										}
 									}
 									catch (Exception)
@@ -182,23 +182,23 @@ namespace Jalderia.Common
         }
         public virtual void LogEvent(string targetName, string policyName, JalderiaEventSeverity severity, JalderiaEventType type, object dataObject, string[] attachmentFiles, JalderiaEventId eventId, params object[] parameters)
         {
-            Hashtable d = null;
+            Hashtable data = null;
             if (dataObject != null)
             {
-                d = new Hashtable();
-                d[dataObject.GetType().Name] = dataObject;
+                data = new Hashtable();
+                data[dataObject.GetType().Name] = dataObject;
             }
-            EventLogger.LogEvent(ComponentFlag, targetName, policyName, severity, type, d, attachmentFiles, eventId, parameters);
+            EventLogger.LogEvent(ComponentFlag, targetName, policyName, severity, type, data, attachmentFiles, eventId, parameters);
         }
         public virtual void LogEvent(Guid targetId, Guid policyId, JalderiaEventSeverity severity, JalderiaEventType type, object dataObject, string[] attachmentFiles, JalderiaEventId eventId, params object[] parameters)
         {
-            Hashtable d = null;
+            Hashtable data = null;
             if (dataObject != null)
             {
-                d = new Hashtable();
-                d[dataObject.GetType().Name] = dataObject;
+                data = new Hashtable();
+                data[dataObject.GetType().Name] = dataObject;
             }
-            EventLogger.LogEvent(ComponentFlag, targetId, policyId, severity, type, d, attachmentFiles, eventId, parameters);
+            EventLogger.LogEvent(ComponentFlag, targetId, policyId, severity, type, data, attachmentFiles, eventId, parameters);
         }
         public virtual void LogEvent(string targetName, string policyName, JalderiaEventSeverity severity, JalderiaEventType type, object dataObject, JalderiaEventId eventId, params object[] parameters)
         {

@@ -61,21 +61,21 @@ namespace Jalderia.Common.Scheduler
         {
             this.Reset();
 
-            DateTime utcNow = DateTime.Now;
-            utcNow = new DateTime(utcNow.Year, utcNow.Month, utcNow.Day, utcNow.Hour, utcNow.Minute, utcNow.Second);
+            DateTime now = DateTime.Now;
+            now = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second);
             if (this.scheduleEntry.period == JalderiaSchedulePeriod.Single)
             {
-                return this.CalculateSingleActionTime(utcNow);
+                return this.CalculateSingleActionTime(now);
             }
 
-            if (utcNow <= this.scheduleEntry.startTime || this.scheduleEntry.startTime == DateTime.MinValue)
+            if (now <= this.scheduleEntry.startTime || this.scheduleEntry.startTime == DateTime.MinValue)
             {
-                this.scheduleEntry.CalculateFloatingSpans(utcNow);
-                return this.CalculateScheduledActionTime(utcNow, true);
+                this.scheduleEntry.CalculateFloatingSpans(now);
+                return this.CalculateScheduledActionTime(now, true);
             }
 
             DateTime nextOccurence = this.scheduleEntry.startTime;
-            while (nextOccurence < utcNow)
+            while (nextOccurence < now)
             {
                 this.scheduleEntry.CalculateFloatingSpans(nextOccurence);
 
@@ -84,7 +84,7 @@ namespace Jalderia.Common.Scheduler
 
             if (this.tillStart != TimeSpan.MaxValue)
             {
-                this.tillStart = nextOccurence - utcNow;
+                this.tillStart = nextOccurence - now;
             }
 
             JalderiaScheduler.TraceMessage(this.policyId + " next occurence: " + this.nextOccurence);
@@ -94,13 +94,13 @@ namespace Jalderia.Common.Scheduler
 
         internal DateTime CalculateWaitingTime()
         {
-            DateTime utcNow = DateTime.Now;
+            DateTime now = DateTime.Now;
             if (this.scheduleEntry.period == JalderiaSchedulePeriod.Single)
             {
-                return this.CalculateSingleActionTime(utcNow);
+                return this.CalculateSingleActionTime(now);
             }
 
-            return this.CalculateScheduledActionTime(utcNow, true);
+            return this.CalculateScheduledActionTime(now, true);
         }
 
 
@@ -286,10 +286,10 @@ namespace Jalderia.Common.Scheduler
                             for (int i = 1; i < this.scheduleEntry.recurEvery; ++i)
                             {
                                 recurringTimeSpan += TimeSpan.FromDays(DateTime.DaysInMonth(startTime.Year, startTime.Month));
-                                DateTime utStartTime = startTime;
+                                DateTime previousStartTime = startTime;
 
                                 startTime = startTime.AddDays(28);
-                                if (startTime.Month == utStartTime.Month)
+                                if (startTime.Month == previousStartTime.Month)
                                 {
                                     startTime = startTime.AddDays(28);
                                 }
@@ -418,8 +418,8 @@ namespace Jalderia.Common.Scheduler
 
             if (scheduleEntry.weekDaysExcluded != null)
             {
-                int scheduledWeekDayExclusionConut = scheduleEntry.weekDaysExcluded.Where(excludedWeekDay => excludedWeekDay == nextOccurence.DayOfWeek).Count();
-                if (scheduledWeekDayExclusionConut > 0)
+                int scheduledWeekDayExclusionCount = scheduleEntry.weekDaysExcluded.Where(excludedWeekDay => excludedWeekDay == nextOccurence.DayOfWeek).Count();
+                if (scheduledWeekDayExclusionCount > 0)
                 {
                     JalderiaScheduler.TraceMessage("Week day exclusion detected: " + nextOccurence);
                     result = true;
@@ -489,8 +489,8 @@ namespace Jalderia.Common.Scheduler
 
             if (scheduleEntry.weekDaysExcluded != null)
             {
-                int scheduledWeekDayExclusionConut = scheduleEntry.weekDaysExcluded.Where(excludedWeekDay => excludedWeekDay == nextOccurence.DayOfWeek).Count();
-                while (scheduledWeekDayExclusionConut > 0)
+                int scheduledWeekDayExclusionCount = scheduleEntry.weekDaysExcluded.Where(excludedWeekDay => excludedWeekDay == nextOccurence.DayOfWeek).Count();
+                while (scheduledWeekDayExclusionCount > 0)
                 {
                     JalderiaScheduler.TraceMessage("Week day exclusion detected: " + nextOccurence);
                     TimeSpan timeSpanTillStart = TimeSpan.Zero;
@@ -573,7 +573,7 @@ namespace Jalderia.Common.Scheduler
                             throw new ApplicationException(this.scheduleEntry.period + " period does not support week day exclusions.");
                     }
                     JalderiaScheduler.TraceMessage("Waiting for: {0}; moved to: {1}", timeSpanTillStart.ToString(), nextOccurence.ToString());
-                    scheduledWeekDayExclusionConut = scheduleEntry.weekDaysExcluded.Where(excludedWeekDay => excludedWeekDay == nextOccurence.DayOfWeek).Count();
+                    scheduledWeekDayExclusionCount = scheduleEntry.weekDaysExcluded.Where(excludedWeekDay => excludedWeekDay == nextOccurence.DayOfWeek).Count();
                 }
             }
 

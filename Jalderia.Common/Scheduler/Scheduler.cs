@@ -407,15 +407,15 @@ namespace Jalderia.Common.Scheduler
                 foreach (Guid id in entries.Keys)
                 {
                     // Для каждого элемента расписания
-                    foreach (var scheduleEntry in entries[id])
+                    foreach (var scheduleRule in entries[id])
                     {
                         // Сохраняем во временную переменную
-                        var tmp = JalderiaScheduleEntry.FromScheduleRule(scheduleEntry);
+                        var scheduleEntry = JalderiaScheduleEntry.FromScheduleRule(scheduleRule);
                         // Пишем в лог
-                        TraceMessage(tmp.ToString());
-                        ValidateScheduleEntry(ref tmp, true);
+                        TraceMessage(scheduleEntry.ToString());
+                        ValidateScheduleEntry(ref scheduleEntry, true);
                         // Создаём расписание
-                        var param = new JalderiaTaskScheduleParam(id, tmp, null);
+                        var param = new JalderiaTaskScheduleParam(id, scheduleEntry, null);
                         // Добвляем
                         preparedTasks.Add(param);
                     }

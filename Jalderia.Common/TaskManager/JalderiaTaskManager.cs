@@ -185,8 +185,8 @@ namespace Jalderia.Common
 
                     // check if task factory is supported
                     var taskActivity = (JalderiaTaskActivity)null;
-                    var task = component as IJalderiaTaskFactory;
-                    if (task != null)
+                    var taskFactory = component as IJalderiaTaskFactory;
+                    if (taskFactory != null)
                     {
                         //Check if RunAlways task is already running 
                         if (JalderiaPolicyInfo.IsRunAlwaysPolicy(policyInfo.type))
@@ -201,7 +201,7 @@ namespace Jalderia.Common
                         }
                        
                         // run task with parameter
-                        taskActivity = task.CreateTask(id.policyId, parameter, taskTiming);
+                        taskActivity = taskFactory.CreateTask(id.policyId, parameter, taskTiming);
                     }
 
                     // trace
@@ -1246,8 +1246,8 @@ namespace Jalderia.Common
             IJalderiaPolicyManager policyManager = null; //local computer policy manager
 
             //Submitt policies for activation by event
-            Dictionary<JalderiaPolicyRuleInfo, List<Guid>> ar = activationRuleList;
-            foreach (var item in ar)
+            Dictionary<JalderiaPolicyRuleInfo, List<Guid>> activationRules = activationRuleList;
+            foreach (var item in activationRules)
             {
                 if (item.Key.parameters != null && item.Key.parameters is JalderiaActivationEventRule)
                 {

@@ -15,7 +15,7 @@ namespace Jalderia.Common
             this.value       = 0;
             this.maxValue    = 0;
             this.type        = type;
-            this.tiks        = DateTime.UtcNow.Ticks;
+            this.ticks        = DateTime.UtcNow.Ticks;
         }
 
         /// <summary>
@@ -25,7 +25,7 @@ namespace Jalderia.Common
         public void Increment(long value)
         {
             Interlocked.Add(ref this.value, value);
-            Interlocked.Exchange(ref this.tiks, DateTime.UtcNow.Ticks);
+            Interlocked.Exchange(ref this.ticks, DateTime.UtcNow.Ticks);
         }
 
         public string Name
@@ -52,7 +52,7 @@ namespace Jalderia.Common
         /// </summary>
         public DateTime Time
         {
-            get { return new DateTime(Interlocked.Read(ref tiks)); }
+            get { return new DateTime(Interlocked.Read(ref ticks)); }
         }
 
         /// <summary>
@@ -61,7 +61,7 @@ namespace Jalderia.Common
         /// <param name="time"></param>
         internal void SetTime(DateTime time)
         {
-            this.tiks = time.Ticks;
+            this.ticks = time.Ticks;
         }
 
         /// <summary>
@@ -100,7 +100,7 @@ namespace Jalderia.Common
         private long    maxValue;
         private string  description;
         private JalderiaTaskProgressCounterType type;
-        private long        tiks;
+        private long        ticks;
         #endregion
     }
 }

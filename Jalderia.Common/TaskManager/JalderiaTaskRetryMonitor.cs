@@ -381,40 +381,40 @@ namespace Jalderia.Common
         /// <returns></returns>
         private static bool ReadTaskRetryInfoFromSetting(string taskKey, out JalderiaTaskRetryInfo retryInfo)
         {
-            bool seccess = true;
+            bool success = true;
             retryInfo = new JalderiaTaskRetryInfo();
             object value = null;
 
             IJalderiaSettings settings = (IJalderiaSettings)JalderiaInfrastructure.LocalComponentManager.GetComponent(JalderiaComponentFlag.Settings);
 
-            if (seccess)
+            if (success)
             {
-                seccess = settings.GetKeyValue(tasksToRetryKey, taskKey, JalderiaTaskKeyValue.RetryType.ToString(), out value);
+                success = settings.GetKeyValue(tasksToRetryKey, taskKey, JalderiaTaskKeyValue.RetryType.ToString(), out value);
             }
-            if (seccess)
+            if (success)
             {
                 retryInfo.retryType = (JalderiaTaskRetryType)(int)(long)value;
             }
 
-            if (seccess)
+            if (success)
             {
-                seccess = settings.GetKeyValue(tasksToRetryKey, taskKey, JalderiaTaskKeyValue.RetryCount.ToString(), out value);
-                if (seccess) retryInfo.retryCount = (int)(long)value;
+                success = settings.GetKeyValue(tasksToRetryKey, taskKey, JalderiaTaskKeyValue.RetryCount.ToString(), out value);
+                if (success) retryInfo.retryCount = (int)(long)value;
             }
 
-            if (seccess && settings.GetKeyValue(tasksToRetryKey, taskKey,
+            if (success && settings.GetKeyValue(tasksToRetryKey, taskKey,
                                                 JalderiaTaskKeyValue.RetryData.ToString(), out value))
             {
                 retryInfo.retryData = (Byte[])value;
             }
 
-            if (seccess)
+            if (success)
             {
-                seccess = settings.GetKeyValue(tasksToRetryKey, taskKey, JalderiaTaskKeyValue.TaskTiming.ToString(), out value);
-                if (seccess) retryInfo.taskTiming = (DateTime)value;
+                success = settings.GetKeyValue(tasksToRetryKey, taskKey, JalderiaTaskKeyValue.TaskTiming.ToString(), out value);
+                if (success) retryInfo.taskTiming = (DateTime)value;
             }
 
-            if (seccess && settings.GetKeyValue(tasksToRetryKey, taskKey,
+            if (success && settings.GetKeyValue(tasksToRetryKey, taskKey,
                                                 JalderiaTaskKeyValue.Parameter.ToString(), out value))
             {
                 System.IO.MemoryStream str = new System.IO.MemoryStream((Byte[])value);
@@ -423,7 +423,7 @@ namespace Jalderia.Common
                 retryInfo.parameter = formatter.Deserialize(str);
             }
 
-            return seccess;
+            return success;
         }
 
         /// <summary>

@@ -93,11 +93,11 @@ namespace Jalderia.Common
 
             lock (this.timeoutInfos.SyncRoot)
             {
-                foreach (JalderiaTaskTimeoutInfo tmpTimeoutInfo in this.timeoutInfos)
+                foreach (JalderiaTaskTimeoutInfo item in this.timeoutInfos)
                 {
-                    if (tmpTimeoutInfo.slot.Equals(taskSlot))
+                    if (item.slot.Equals(taskSlot))
                     {
-                        timeoutInfo = tmpTimeoutInfo;
+                        timeoutInfo = item;
                         break;
                     }
                 }
