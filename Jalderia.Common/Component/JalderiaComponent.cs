@@ -48,8 +48,8 @@ namespace Jalderia.Common
                 lock (this.locker)
                 {
                     this.Write(msg);
-                    this.fs.WriteByte((byte)0x0d);
-                    this.fs.WriteByte((byte)0x0a);
+                    this.fs.WriteByte(0x0d);
+                    this.fs.WriteByte(0x0a);
                     this.fs.Flush();
                 }
             }

@@ -137,17 +137,14 @@ namespace Jalderia.Common
                 IJalderiaEventManager eventManager = (IJalderiaEventManager)
                         JalderiaTaskManager.TaskManager.ComponentManager.GetComponent(JalderiaComponentFlag.EventManager);
 
-                JalderiaEventField[] fields1 = new JalderiaEventField[]
+                JalderiaEventField[] fields = new JalderiaEventField[]
                 {
                     JalderiaEventField.Severity,
                     JalderiaEventField.Type,
                     JalderiaEventField.Data
                 };
 
-                IJalderiaEventManager eventManager1 = eventManager;
-
-                JalderiaEventField[] eventfields1 = fields1;
-                JalderiaSearchFilter<JalderiaEventField>[] eventFilter1 = new JalderiaSearchFilter<JalderiaEventField>[]
+                JalderiaSearchFilter<JalderiaEventField>[] eventFilter = new JalderiaSearchFilter<JalderiaEventField>[]
                 {
                     new JalderiaSearchFilter<JalderiaEventField>
                                 {
@@ -171,15 +168,14 @@ namespace Jalderia.Common
                                     values         = new object[] { DateTime.UtcNow.AddDays(-10) }
                                 }
                 };
-                JalderiaSearchFilter<JalderiaEventField>[] eventFilter = eventFilter1;
 
                 JalderiaSearchOrder<JalderiaEventField>[] eventOrder = new JalderiaSearchOrder<JalderiaEventField>[]
                 {
                     new JalderiaSearchOrder<JalderiaEventField> { field = JalderiaEventField.TimeStamp, ascendant = false }
                 };
 
-                System.Collections.Generic.IList<JalderiaEventInfo> events = eventManager1.EnumEvents(
-                        eventfields1, eventFilter, eventOrder);
+                IList<JalderiaEventInfo> events = eventManager.EnumEvents(
+                        fields, eventFilter, eventOrder);
 
                 foreach (JalderiaEventInfo eventInfo in events)
                 {

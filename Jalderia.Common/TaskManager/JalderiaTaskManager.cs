@@ -184,7 +184,7 @@ namespace Jalderia.Common
                     var component = ComponentManager.GetComponent(componentFlag);
 
                     // check if task factory is supported
-                    var taskActivity = (JalderiaTaskActivity)null;
+                    JalderiaTaskActivity taskActivity = null;
                     var taskFactory = component as IJalderiaTaskFactory;
                     if (taskFactory != null)
                     {
@@ -321,8 +321,8 @@ namespace Jalderia.Common
             //Create composite tasks for policyId
             if (parentId.policyId == Guid.Empty)
             {
-                var taskListDictionary = taskList.GroupBy<JalderiaTaskInfo, Guid>(x => x.id.policyId); //dictionary policyid:tasklist
-                var compositeTasks = new List<JalderiaTaskInfo>(taskListDictionary.Count<IGrouping<Guid, JalderiaTaskInfo>>());
+                var taskListDictionary = taskList.GroupBy(x => x.id.policyId); //dictionary policyid:tasklist
+                var compositeTasks = new List<JalderiaTaskInfo>(taskListDictionary.Count());
 
                 foreach (var item in taskListDictionary)
                 {
@@ -500,7 +500,7 @@ namespace Jalderia.Common
                     }
                     catch (Exception e)
                     {
-                        LogException(compInfo.machineName, (string)null, JalderiaEventSeverity.Error, JalderiaEventType.SoftwareManagement, e,
+                        LogException(compInfo.machineName, null, JalderiaEventSeverity.Error, JalderiaEventType.SoftwareManagement, e,
                             JalderiaEventId.TaskManager_TaskCancel, id.policyId, id.componentFlag);
                     }
                 });
@@ -551,7 +551,7 @@ namespace Jalderia.Common
                     }
                     catch (Exception e)
                     {
-                        LogException(compInfo.machineName, (string)null, JalderiaEventSeverity.Error, JalderiaEventType.SoftwareManagement, e,
+                        LogException(compInfo.machineName, null, JalderiaEventSeverity.Error, JalderiaEventType.SoftwareManagement, e,
                             JalderiaEventId.TaskManager_TaskPause, id.policyId, id.componentFlag);
                     }
                 });
@@ -601,7 +601,7 @@ namespace Jalderia.Common
                     }
                     catch (Exception e)
                     {
-                        LogException(compInfo.machineName, (string)null, JalderiaEventSeverity.Error, JalderiaEventType.SoftwareManagement, e,
+                        LogException(compInfo.machineName, null, JalderiaEventSeverity.Error, JalderiaEventType.SoftwareManagement, e,
                             JalderiaEventId.TaskManager_TaskContinue, id.policyId, id.componentFlag);
                     }
                 });
@@ -627,8 +627,7 @@ namespace Jalderia.Common
                 timeout);
 
 
-            bool res = false;
-            res = TaskManager.WaitForTaskState(id, taskStateToWaitFor, timeout);
+            bool res = TaskManager.WaitForTaskState(id, taskStateToWaitFor, timeout);
 
             LogEvent(Guid.Empty,
                 id.policyId,
@@ -1138,11 +1137,8 @@ namespace Jalderia.Common
             }
 
             IJalderiaEventManager eventManager = (IJalderiaEventManager)base.ComponentManager.GetComponent(JalderiaComponentFlag.EventJournal);
-            bool lockTaken = false;
-            var lockObject = activationRuleLock;
-            try {
-                Monitor.Enter(lockObject, ref lockTaken);
-
+            lock (activationRuleLock)
+            {
                 if (dictionaryActivationRule.Count > 0)
                 {
                     activationRuleList = dictionaryActivationRule;
@@ -1154,9 +1150,6 @@ namespace Jalderia.Common
                     activationRuleList = dictionaryActivationRule;  // empty; the event handler may still enumerate the former list
                     eventManager.Logged -= new JalderiaEventHandler(eventManager_Logged);
                 }
-            }
-            finally {
-                if (lockTaken) Monitor.Exit(lockObject);
             }
 
 
@@ -1231,8 +1224,8 @@ namespace Jalderia.Common
             catch (Exception e)
             {
                 LogException(
-                    (string)null,
-                    (string)null,
+                    null,
+                    null,
                     JalderiaEventSeverity.Error,
                     JalderiaEventType.Unknown,
                     e,

@@ -21,7 +21,7 @@ namespace Jalderia.Common
 
             for (int i = 0; i < slotNumber; i++)
             {
-                JalderiaTaskSlot slot = new JalderiaTaskSlot(this);
+                new JalderiaTaskSlot(this);
             }
         }
 

@@ -153,12 +153,9 @@ namespace Jalderia.Common
         /// <returns></returns>
         public bool Exists(JalderiaTaskActivity task)
         {
-            bool exists = false;
             IJalderiaSettings settings = (IJalderiaSettings)JalderiaInfrastructure.LocalComponentManager.GetComponent(JalderiaComponentFlag.Settings);
             string taskKeyName = GetTaskKeyName(task.Id.policyId, task.Id.componentFlag);
-            exists = settings.KeyExists(tasksToRetryKey, taskKeyName);
-
-            return exists;
+            return settings.KeyExists(tasksToRetryKey, taskKeyName);
         }
 
         /// <summary>
@@ -358,16 +355,13 @@ namespace Jalderia.Common
             settings.SetKeyValue (tasksToRetryKey, taskKeyName,
                                  JalderiaTaskKeyValue.TaskTiming.ToString(), retryInfo.taskTiming);
 
-            System.IO.MemoryStream str = new System.IO.MemoryStream();
-            
-            System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
             if (retryInfo.parameter != null)
             {
-                str = new System.IO.MemoryStream();
-                formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
-                formatter.Serialize(str, retryInfo.parameter);
+                System.IO.MemoryStream stream = new System.IO.MemoryStream();
+                System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                formatter.Serialize(stream, retryInfo.parameter);
 
-                byte[] buffer = str.GetBuffer();
+                byte[] buffer = stream.GetBuffer();
                 settings.SetKeyValue (tasksToRetryKey, taskKeyName,
                                      JalderiaTaskKeyValue.Parameter.ToString(), buffer);
             }
@@ -393,7 +387,7 @@ namespace Jalderia.Common
             }
             if (success)
             {
-                retryInfo.retryType = (JalderiaTaskRetryType)(int)(long)value;
+                retryInfo.retryType = (JalderiaTaskRetryType)(long)value;
             }
 
             if (success)
@@ -417,10 +411,10 @@ namespace Jalderia.Common
             if (success && settings.GetKeyValue(tasksToRetryKey, taskKey,
                                                 JalderiaTaskKeyValue.Parameter.ToString(), out value))
             {
-                System.IO.MemoryStream str = new System.IO.MemoryStream((Byte[])value);
+                System.IO.MemoryStream stream = new System.IO.MemoryStream((Byte[])value);
                 System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
                 formatter.Binder = new JalderiaSettingsBinder();
-                retryInfo.parameter = formatter.Deserialize(str);
+                retryInfo.parameter = formatter.Deserialize(stream);
             }
 
             return success;

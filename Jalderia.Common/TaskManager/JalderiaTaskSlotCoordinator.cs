@@ -154,7 +154,7 @@ namespace Jalderia.Common
 
             public void CreateTaskSlot()
             {
-                JalderiaTaskSlot slot = new JalderiaTaskSlot(this.taskQueue);
+                new JalderiaTaskSlot(this.taskQueue);
             }
         }
     }
