@@ -166,7 +166,7 @@ namespace Jalderia.Common
                 {
                     // Proccess only created & existing components in list
                     if (componentFlag == JalderiaComponentFlag.None ||
-                        (long)componentFlag == 0xFFFFFFFFL ||
+                        componentFlag == JalderiaComponentFlag.All ||
                         (componentFlag & componentMask) != componentFlag ||
                         (((long)componentFlag & 0x80000000) == 0x80000000)
                     )

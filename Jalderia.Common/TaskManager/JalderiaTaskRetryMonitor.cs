@@ -463,7 +463,7 @@ namespace Jalderia.Common
         private static bool ParseTaskKeyName(string taskKey, out Guid policyId, out JalderiaComponentFlag componentFlag)
         {
             policyId = new Guid();
-            componentFlag = 0;
+            componentFlag = JalderiaComponentFlag.None;
 
             string[] keyTokens = taskKey.Split(taskKeyNameDelimiter);
             bool parsed = keyTokens.Length == 2;
