@@ -1139,15 +1139,14 @@ namespace Jalderia.Common
             IJalderiaEventManager eventManager = (IJalderiaEventManager)base.ComponentManager.GetComponent(JalderiaComponentFlag.EventJournal);
             lock (activationRuleLock)
             {
+                activationRuleList = dictionaryActivationRule;  // a new list: the event handler may still enumerate the former one
                 if (dictionaryActivationRule.Count > 0)
                 {
-                    activationRuleList = dictionaryActivationRule;
                     eventManager.Logged -= new JalderiaEventHandler(eventManager_Logged);
                     eventManager.Logged += new JalderiaEventHandler(eventManager_Logged);
                 }
                 else
                 {
-                    activationRuleList = dictionaryActivationRule;  // empty; the event handler may still enumerate the former list
                     eventManager.Logged -= new JalderiaEventHandler(eventManager_Logged);
                 }
             }
